@@ -10,6 +10,9 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace Dubblettkoll
 {
+    // Hur en ffmpeg-körning slutade.
+    public enum Utfall { Klar, Startfel, Avbruten, Tyst, Stoppad }
+
     // --- ffmpeg-åtkomst ---
     public static class Ffmpeg
     {

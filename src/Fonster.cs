@@ -448,12 +448,16 @@ namespace Dubblettkoll
                 string tmp = målfil + "." + Process.GetCurrentProcess().Id + ".tmp";
                 using (var gz = new GZipStream(s, CompressionMode.Decompress))
                 using (var ut = File.Create(tmp)) gz.CopyTo(ut);
+                // Unix kör inte en fil utan körbiten.
+                if (Environment.OSVersion.Platform == PlatformID.Unix) chmod(tmp, 0x1ED);
                 if (File.Exists(målfil)) File.Delete(tmp); else File.Move(tmp, målfil);
                 using (Stream l = Inbaddad("ffmpeg/LICENS.txt"))
                     if (l != null) using (var ut = File.Create(Path.Combine(katalog, "LICENS.txt"))) l.CopyTo(ut);
                 return målfil;
             }
         }
+
+        [DllImport("libc")] static extern int chmod(string vag, int lage);
 
         void Avsluta()
         {
