@@ -206,4 +206,12 @@ public class ExeTest
         p.WaitForExit();
         Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(ff), "LICENS.txt")));
     }
+
+    [Fact]
+    public void FelLoggasIProgrammetsMapp()
+    {
+        string rad = "provfel " + Guid.NewGuid();
+        Fel.Logg(rad);
+        Assert.Contains(rad, File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dubblettkoll", "fel.log")));
+    }
 }

@@ -116,7 +116,7 @@ function film(f) {
   rad.appendChild(st);
   const ref = el('td');
   if (f.typ === 'film' && f.video && !f.fel) {
-    ref.appendChild(el('span', tid(f.ref) + (f.refManuell ? ' (manuell)' : ' (auto)') + (f.refEnfargad ? ' enfärgad' : '') + ' '));
+    ref.appendChild(el('span', tid(f.ref) + (f.refManuell ? ' (manuell)' : '') + (f.refEnfargad ? ' enfärgad' : '') + ' '));
     const t = el('input'); t.type = 'number'; t.min = 0; t.step = 0.5; t.value = f.ref > 0 ? f.ref : 0;
     ref.appendChild(t);
     ref.appendChild(knapp('Sätt', () => skicka({ typ: 'ref', id: f.id, t: Number(t.value) })));
@@ -181,6 +181,7 @@ function oppnaBild(id) {
   bildId = id;
   $('bildnamn').textContent = namn(id);
   $('bildvy').classList.remove('dold');
+  $('bildvy').scrollIntoView();
   hamtaBild();
 }
 
@@ -216,7 +217,7 @@ function sparaHtml() {
   const rad = c => '<tr>' + c.map(x => '<td>' + esc(x) + '</td>').join('') + '</tr>';
   const html = '<!doctype html><html lang="sv"><head><meta charset="utf-8"><title>' + esc(utgava.namn || 'Dubblettkoll') + '</title>' +
     '<style>body{font:14px sans-serif}table{border-collapse:collapse}td,th{border:1px solid #ccc;padding:3px 6px;text-align:left}</style></head><body>' +
-    '<h1>' + esc(utgava.namn || 'Dubblettkoll') + '</h1><p>' + esc($('mapp').textContent) + '<br>' + esc($('status').textContent) + '</p>' +
+    '<h1>' + esc(utgava.namn || 'Dubblettkoll') + '</h1><p>' + esc($('mapp').textContent) + '<br>' + filer.size + ' filer, ' + parLista.size + ' par</p>' +
     '<table><tr>' + rubrik.map(r => '<th>' + esc(r) + '</th>').join('') + '</tr>' +
     [...parLista.values()].map(p => rad(parCeller(p))).join('') + '</table>' +
     '<p>' + esc((utgava.namn || 'Dubblettkoll') + ' ' + (utgava.version || '') + ', ' + (utgava.rapportfot || '')) + '</p></body></html>';
