@@ -211,7 +211,7 @@ public class ExeTest
     public void FelLoggasIProgrammetsMapp()
     {
         string rad = "provfel " + Guid.NewGuid();
-        Fel.Logg(rad);
+        Exe.GetType("Dubblettkoll.Fel").GetMethod("Logg").Invoke(null, new object[] { rad });
         Assert.Contains(rad, File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dubblettkoll", "fel.log")));
     }
 }
