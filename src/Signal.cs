@@ -120,7 +120,7 @@ public class LjudAvtryck
 {
     const int Ruta = 2048, Steg = 128, Band = 33;
     readonly float[] ring = new float[Ruta];
-    readonly double[] fonster = new double[Ruta];
+    readonly double[] fonster = new double[Ruta], re = new double[Ruta], im = new double[Ruta];
     readonly int[] kant = new int[Band + 1];
     double[] forra = new double[Band];
     readonly List<uint> avtryck = new List<uint>();
@@ -151,7 +151,7 @@ public class LjudAvtryck
 
     void Berakna()
     {
-        var re = new double[Ruta]; var im = new double[Ruta];
+        Array.Clear(im, 0, Ruta);
         double q = 0;
         for (int i = 0; i < Ruta; i++)
         {
