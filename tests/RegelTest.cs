@@ -55,7 +55,7 @@ public class SignalTest
         for (int i = 0; i < 16; i++) ram[i] = (byte)(i % 4 >= 2 ? 200 : 0);
         Assert.Equal(new float[] { 0, 200, 0, 200 }, Signal.Skala(ram, 4, 0, 0, 4, 4, 2));
         Assert.Equal(new float[] { 100 }, Signal.Skala(ram, 4, 1, 0, 2, 4, 1));
-        // Columns 1 to 4 of the top row in two cells 1.5 pixels wide: (0 + 0.5 * 200) / 1.5, then 200.
+        // Columns 1 to 3 of the top row, in cells 1.5 pixels wide: (0 + 0.5 * 200) / 1.5, then 200; both rows repeat it.
         Assert.Equal(new float[] { 67, 200, 67, 200 }, Signal.Skala(ram, 4, 1, 0, 3, 1, 2).Select(x => (float)Math.Round(x)));
         Assert.Equal(0, Signal.Bitar(0));
         Assert.Equal(32, Signal.Bitar(uint.MaxValue));
