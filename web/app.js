@@ -197,11 +197,12 @@ function bild(m) {
 
 // ---------- spara ----------
 
+const Rubriker = ['A', 'B', 'Identisk', 'Bild', 'Vy', 'Inspelning', 'Ljud', 'Text', 'Stillbild ur film'];
+
 function csvFalt(s) { s = String(s); return /[";\n]/.test(s) ? '"' + s.replace(/"/g, '""') + '"' : s; }
 
 function sparaCsv() {
-  const rubrik = ['A', 'B', 'Identisk', 'Bild', 'Vy', 'Inspelning', 'Ljud', 'Text', 'Stillbild ur film'];
-  const rader = [rubrik].concat([...parLista.values()].map(p => {
+  const rader = [Rubriker].concat([...parLista.values()].map(p => {
     const c = parCeller(p);
     c[0] = filer.has(p.a) ? filer.get(p.a).rel : c[0];
     c[1] = filer.has(p.b) ? filer.get(p.b).rel : c[1];
@@ -213,12 +214,11 @@ function sparaCsv() {
 function esc(s) { return String(s).replace(/[&<>"]/g, c => ({ '&': '&amp;', '<': '&lt;', '>': '&gt;', '"': '&quot;' })[c]); }
 
 function sparaHtml() {
-  const rubrik = ['A', 'B', 'Identisk', 'Bild', 'Vy', 'Inspelning', 'Ljud', 'Text', 'Stillbild ur film'];
   const rad = c => '<tr>' + c.map(x => '<td>' + esc(x) + '</td>').join('') + '</tr>';
   const html = '<!doctype html><html lang="sv"><head><meta charset="utf-8"><title>' + esc(utgava.namn || 'Dubblettkoll') + '</title>' +
     '<style>body{font:14px sans-serif}table{border-collapse:collapse}td,th{border:1px solid #ccc;padding:3px 6px;text-align:left}</style></head><body>' +
     '<h1>' + esc(utgava.namn || 'Dubblettkoll') + '</h1><p>' + esc($('mapp').textContent) + '<br>' + filer.size + ' filer, ' + parLista.size + ' par</p>' +
-    '<table><tr>' + rubrik.map(r => '<th>' + esc(r) + '</th>').join('') + '</tr>' +
+    '<table><tr>' + Rubriker.map(r => '<th>' + esc(r) + '</th>').join('') + '</tr>' +
     [...parLista.values()].map(p => rad(parCeller(p))).join('') + '</table>' +
     '<p>' + esc((utgava.namn || 'Dubblettkoll') + ' ' + (utgava.version || '') + ', ' + (utgava.rapportfot || '')) + '</p></body></html>';
   skicka({ typ: 'spara', format: 'html', namn: 'Dubblettkoll.html', innehall: html });
