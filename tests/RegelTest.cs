@@ -121,9 +121,11 @@ public class LjudTest
         Assert.InRange(t.Off, -Signal.Hz * 2 / 128 - 1, -Signal.Hz * 2 / 128 + 1);
         Assert.True(t.Ber < 0.3);
         Assert.Equal(-6, t.Niva, 0);
-        // Silent sound is neither indexed nor looked up.
-        var tyst = Fil(4, new byte[Signal.Hz * 2 * 10]);
+        // Sound flagged silent is neither indexed nor looked up, though it is a's own noise.
+        var tyst = Fil(4, pcm);
         tyst.LjudTyst = true;
+        idx.Lagg(tyst);
+        Assert.Single(idx.Fraga(b));
         Assert.Empty(idx.Fraga(tyst));
     }
 }

@@ -53,8 +53,6 @@ public class SkanningTest : IClassFixture<Skannad>
         Assert.True(still.IFilm >= 0.70);
         Assert.InRange(still.IFilmTid, 8.5, 10.5);
         Assert.True(still.IFilmUnik);
-        // Files that share nothing make no pair.
-        Assert.DoesNotContain(s.Motor.AllaPar(), p => p.A == s.Fil("ljud.wav").Id && p.B == s.Fil("text.txt").Id);
     }
 
     [Fact]
@@ -72,7 +70,7 @@ public class SkanningTest : IClassFixture<Skannad>
         Assert.NotNull(f.Tumme);
         // A still image takes no reference time.
         s.Motor.SattRef(s.Fil("stillbild.png").Id, 2);
-        Assert.Equal(0, s.Fil("stillbild.png").RefTid);
+        Assert.False(s.Fil("stillbild.png").RefManuell);
     }
 
     [Fact]

@@ -18,10 +18,6 @@
   window.chrome = window.chrome || {};
   window.chrome.webview = {
     postMessage: function (x) { if (oppen) skicka(x); else ko.push(x); },
-    addEventListener: function (typ, f) { if (typ === 'message') lyssnare.push(f); },
-    removeEventListener: function (typ, f) {
-      var i = lyssnare.indexOf(f);
-      if (typ === 'message' && i >= 0) lyssnare.splice(i, 1);
-    }
+    addEventListener: function (typ, f) { if (typ === 'message') lyssnare.push(f); }
   };
 })();
