@@ -13,7 +13,7 @@
   };
   strom.onmessage = function (e) {
     var h = { data: JSON.parse(e.data) };
-    lyssnare.slice().forEach(function (f) { f(h); });
+    lyssnare.forEach(function (f) { f(h); });
   };
   window.chrome = window.chrome || {};
   window.chrome.webview = {
