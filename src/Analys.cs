@@ -99,8 +99,8 @@ namespace Dubblettkoll
                 f.Storlek = fi.Length;
                 f.Andrad = fi.LastWriteTime;
             }
-            catch (Exception e) { f.Fel = "Kunde inte läsa filen: " + e.Message; return; }
-            if (f.Storlek == 0) { f.Fel = "Filen är tom (0 byte)"; return; }
+            catch (Exception e) { f.Fel = "Kunde inte läsa filen: " + e.Message; f.Fas = 1; return; }
+            if (f.Storlek == 0) { f.Fel = "Filen är tom (0 byte)"; f.Fas = 1; return; }
 
             Ffmpeg.Undersok(f, avbryt);
             if (f.Fel != null || !f.HarVideo) { f.Fas = 1; return; }
