@@ -114,12 +114,12 @@ namespace Dubblettkoll
             using (Stream s = Inbaddad("dll/" + arkitektur + "/WebView2Loader.dll"))
             {
                 // Writing to a temp file and moving it means the target name never holds a partly
-                // written file.
-                string tmp = dll + ".tmp";
+                // written file; the process id keeps two instances from writing the same temp file.
+                string tmp = dll + "." + Process.GetCurrentProcess().Id + ".tmp";
                 using (var fs = File.Create(tmp)) s.CopyTo(fs);
                 // If another instance created the file meanwhile, its copy is kept and the temp
                 // file discarded.
-                if (File.Exists(dll)) File.Delete(tmp); else File.Move(tmp, dll);
+                try { File.Move(tmp, dll); } catch (IOException) when (File.Exists(dll)) { File.Delete(tmp); }
             }
             return katalog;
         }
@@ -450,7 +450,7 @@ namespace Dubblettkoll
                 using (var ut = File.Create(tmp)) gz.CopyTo(ut);
                 // Unix kör inte en fil utan körbiten.
                 if (Environment.OSVersion.Platform == PlatformID.Unix) chmod(tmp, 0x1ED);
-                if (File.Exists(målfil)) File.Delete(tmp); else File.Move(tmp, målfil);
+                try { File.Move(tmp, målfil); } catch (IOException) when (File.Exists(målfil)) { File.Delete(tmp); }
                 using (Stream l = Inbaddad("ffmpeg/LICENS.txt"))
                     if (l != null) using (var ut = File.Create(Path.Combine(katalog, "LICENS.txt"))) l.CopyTo(ut);
                 return målfil;
