@@ -56,15 +56,17 @@ namespace Dubblettkoll
         static string LasText(string vag)
         {
             byte[] b = File.ReadAllBytes(vag);
-            // Only the first MaxTecken bytes are read.
-            if (b.Length > MaxTecken) Array.Resize(ref b, MaxTecken);
+            // Only the first MaxTecken bytes are read. A UTF-8 character cut at that point is left
+            // out whole: slut steps back over its continuation bytes (10xxxxxx) to its first byte.
+            int slut = b.Length;
+            if (b.Length > MaxTecken) { slut = MaxTecken; while (slut > 0 && (b[slut] & 0xC0) == 0x80) slut--; Array.Resize(ref b, MaxTecken); }
             // A byte order mark decides the encoding and is not part of the text.
-            if (b.Length >= 3 && b[0] == 0xEF && b[1] == 0xBB && b[2] == 0xBF) return Encoding.UTF8.GetString(b, 3, b.Length - 3);
+            if (b.Length >= 3 && b[0] == 0xEF && b[1] == 0xBB && b[2] == 0xBF) return Encoding.UTF8.GetString(b, 3, slut - 3);
             if (b.Length >= 2 && b[0] == 0xFF && b[1] == 0xFE) return Encoding.Unicode.GetString(b, 2, b.Length - 2);
             if (b.Length >= 2 && b[0] == 0xFE && b[1] == 0xFF) return Encoding.BigEndianUnicode.GetString(b, 2, b.Length - 2);
             // Strict UTF-8 throws on invalid bytes. Latin-1 then maps every byte to a character,
             // so the fallback cannot fail.
-            try { return new UTF8Encoding(false, true).GetString(b); }
+            try { return new UTF8Encoding(false, true).GetString(b, 0, slut); }
             catch (DecoderFallbackException) { return Encoding.GetEncoding(28591).GetString(b); }
         }
 
