@@ -72,14 +72,15 @@ namespace Dubblettkoll
 
         static (string, int, string, string) Pdf(string vag, CancellationToken av)
         {
-            var uppgift = Task.Run(() => PdfText(vag));
+            var uppgift = Task.Run(() => PdfText(vag, av));
             // A PDF that is not read within two minutes is reported as too slow instead of
-            // blocking the caller.
-            if (!uppgift.Wait(TimeSpan.FromMinutes(2))) return (null, 0, null, "Pdf:en tog för lång tid att läsa");
-            return uppgift.Result;
+            // blocking the caller; a cancelled scan stops waiting at once and gets no text.
+            try { if (!uppgift.Wait((int)TimeSpan.FromMinutes(2).TotalMilliseconds, av)) return (null, 0, null, "Pdf:en tog för lång tid att läsa"); }
+            catch (OperationCanceledException) { }
+            return av.IsCancellationRequested ? (null, 0, null, null) : uppgift.Result;
         }
 
-        static (string, int, string, string) PdfText(string vag)
+        static (string, int, string, string) PdfText(string vag, CancellationToken av)
         {
             try
             {
@@ -87,8 +88,8 @@ namespace Dubblettkoll
                 {
                     var sb = new StringBuilder();
                     int n = doc.NumberOfPages;
-                    // The page loop stops once the text has reached MaxTecken.
-                    for (int sida = 1; sida <= n && sb.Length < MaxTecken; sida++)
+                    // The page loop stops once the text has reached MaxTecken or the scan is cancelled.
+                    for (int sida = 1; sida <= n && sb.Length < MaxTecken && !av.IsCancellationRequested; sida++)
                     {
                         foreach (var ord in doc.GetPage(sida).GetWords()) sb.Append(ord.Text).Append(' ');
                         sb.Append('\n');
