@@ -1,7 +1,5 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -10,8 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 using System.Xml;
 using UglyToad.PdfPig;
 
@@ -29,7 +25,7 @@ namespace Dubblettkoll
 
         // Returnerar text, antal enheter (sidor, blad, bilder), enhetens namn och felet som gjorde att
         // ingen text gick att få. Utan text anger felet varför bara identiska filer kan hittas.
-        public static (string text, int enheter, string enhet, string fel) Las(string vag, System.Threading.CancellationToken avbryt)
+        public static (string text, int enheter, string enhet, string fel) Las(string vag, CancellationToken avbryt)
         {
             string ext = Path.GetExtension(vag).ToLowerInvariant();
             // These older binary Office formats are not zip packages, so no text is extracted from
@@ -122,12 +118,12 @@ namespace Dubblettkoll
                     // The main body comes first, then headers, footers and notes in ordinal name
                     // order, so the same file always gives the same word sequence.
                     poster = zip.Entries.Where(x => x.FullName == "word/document.xml"
-                        || System.Text.RegularExpressions.Regex.IsMatch(x.FullName, "^word/(header|footer|footnotes|endnotes)\\d*\\.xml$"))
+                        || Regex.IsMatch(x.FullName, "^word/(header|footer|footnotes|endnotes)\\d*\\.xml$"))
                         .OrderBy(x => x.FullName == "word/document.xml" ? 0 : 1).ThenBy(x => x.FullName, StringComparer.Ordinal);
                 }
                 else
                 {
-                    poster = zip.Entries.Where(x => System.Text.RegularExpressions.Regex.IsMatch(x.FullName, "^ppt/slides/slide\\d+\\.xml$"))
+                    poster = zip.Entries.Where(x => Regex.IsMatch(x.FullName, "^ppt/slides/slide\\d+\\.xml$"))
                         .OrderBy(x => Nummer(x.FullName));
                 }
                 int enheter = 0;
@@ -172,7 +168,7 @@ namespace Dubblettkoll
                     }
                 }
                 var sb = new StringBuilder();
-                var blad = zip.Entries.Where(x => System.Text.RegularExpressions.Regex.IsMatch(x.FullName, "^xl/worksheets/sheet\\d+\\.xml$"))
+                var blad = zip.Entries.Where(x => Regex.IsMatch(x.FullName, "^xl/worksheets/sheet\\d+\\.xml$"))
                     .OrderBy(x => Nummer(x.FullName)).ToList();
                 foreach (var b in blad)
                 {
@@ -268,7 +264,7 @@ namespace Dubblettkoll
 
         static int Nummer(string namn)
         {
-            var m = System.Text.RegularExpressions.Regex.Match(namn, "(\\d+)\\.xml$");
+            var m = Regex.Match(namn, "(\\d+)\\.xml$");
             return m.Success ? int.Parse(m.Groups[1].Value) : 0;
         }
 
@@ -276,11 +272,11 @@ namespace Dubblettkoll
         {
             // Scripts and styles are removed before tags are stripped, otherwise their code would
             // end up as words.
-            s = System.Text.RegularExpressions.Regex.Replace(s, "<(script|style)\\b.*?</\\1\\s*>", " ", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            s = System.Text.RegularExpressions.Regex.Replace(s, "<!--.*?-->", " ", RegexOptions.Singleline);
+            s = Regex.Replace(s, "<(script|style)\\b.*?</\\1\\s*>", " ", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            s = Regex.Replace(s, "<!--.*?-->", " ", RegexOptions.Singleline);
             // Block endings become line breaks, which Forhand keeps as paragraph breaks.
-            s = System.Text.RegularExpressions.Regex.Replace(s, "<(br|/p|/div|/li|/tr|/h\\d)\\b[^>]*>", "\n", RegexOptions.IgnoreCase);
-            s = System.Text.RegularExpressions.Regex.Replace(s, "<[^>]+>", " ");
+            s = Regex.Replace(s, "<(br|/p|/div|/li|/tr|/h\\d)\\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+            s = Regex.Replace(s, "<[^>]+>", " ");
             return WebUtility.HtmlDecode(s);
         }
 
@@ -465,7 +461,7 @@ namespace Dubblettkoll
                 sb.Append(c);
             }
             // Runs of three or more line breaks shrink to one blank line.
-            return System.Text.RegularExpressions.Regex.Replace(sb.ToString(), "\n{3,}", "\n\n");
+            return Regex.Replace(sb.ToString(), "\n{3,}", "\n\n");
         }
     }
 

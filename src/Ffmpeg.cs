@@ -1,12 +1,11 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Diagnostics;
-using System.Diagnostics.Tracing;
-using System.Drawing.Imaging;
-using System.IO.Compression;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace Dubblettkoll
 {
@@ -17,8 +16,7 @@ namespace Dubblettkoll
     public static class Ffmpeg
     {
         public static string Sokvag = "ffmpeg";
-        static readonly System.Globalization.CultureInfo Inv =
-            System.Globalization.CultureInfo.InvariantCulture;
+        static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         public static string Q(string vag) { return "\"" + vag + "\""; }
         public static string D(double x) { return x.ToString("0.###", Inv); }
@@ -32,15 +30,15 @@ namespace Dubblettkoll
         /// </summary>
         public static (Utfall, int exitkod, string felslut) Kor(
             string arg, Func<byte[], int, bool> data,
-            System.Threading.CancellationToken avbryt, int tystSek = 120)
+            CancellationToken avbryt, int tystSek = 120)
         {
             var start = new ProcessStartInfo(Sokvag, arg);
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             start.RedirectStandardError = true;
             start.CreateNoWindow = true;
-            start.StandardErrorEncoding = System.Text.Encoding.UTF8;
-            var fel = new System.Text.StringBuilder();
+            start.StandardErrorEncoding = Encoding.UTF8;
+            var fel = new StringBuilder();
             using (var p = new Process { StartInfo = start })
             {
                 // Ticks of the last stderr line or stdout chunk. Shared with the timer thread, so
@@ -51,7 +49,7 @@ namespace Dubblettkoll
                     // Caps the collected stderr so a chatty run cannot grow memory without bound;
                     // lines past the cap are dropped but still count as activity.
                     lock (fel) { if (fel.Length < 16000) fel.AppendLine(e.Data); }
-                    System.Threading.Interlocked.Exchange(ref senast, DateTime.UtcNow.Ticks);
+                    Interlocked.Exchange(ref senast, DateTime.UtcNow.Ticks);
                 };
                 try { p.Start(); } catch (Exception e) { return (Utfall.Startfel, -1, "ffmpeg kunde inte startas: " + e.Message); }
                 // Ffmpeg startas på låg prioritet.
@@ -64,11 +62,11 @@ namespace Dubblettkoll
                 // Checks every 500 ms. A cancel or tystSek seconds without output kills the
                 // process, which ends the read loop below. Example: tystSek 60 with stderr silent
                 // and no stdout for 61 s gives Tyst.
-                using (new System.Threading.Timer(call => {
+                using (new Timer(call => {
                     try {
                         if (p.HasExited) return;
                         if (avbryt.IsCancellationRequested) { utfall = Utfall.Avbruten; p.Kill(); }
-                        else if (DateTime.UtcNow.Ticks - System.Threading.Interlocked.Read(ref senast)
+                        else if (DateTime.UtcNow.Ticks - Interlocked.Read(ref senast)
                                  > TimeSpan.FromSeconds(tystSek).Ticks) { utfall = Utfall.Tyst; p.Kill(); }
                     } catch { }
                 }, null, 500, 500))
@@ -78,7 +76,7 @@ namespace Dubblettkoll
                     byte[] buf = new byte[65536]; int n;
                     try {
                         while ((n = outS.Read(buf, 0, buf.Length)) > 0) {
-                            System.Threading.Interlocked.Exchange(ref senast, DateTime.UtcNow.Ticks);
+                            Interlocked.Exchange(ref senast, DateTime.UtcNow.Ticks);
                             // Stoppad only replaces Klar, so a kill already recorded as Avbruten
                             // or Tyst keeps that reason.
                             if (data != null && !data(buf, n)) { if (utfall == Utfall.Klar) utfall = Utfall.Stoppad; try { p.Kill(); } catch { } break; }
@@ -119,34 +117,34 @@ namespace Dubblettkoll
             };
         }
 
-        public static void Undersok(Film f, System.Threading.CancellationToken avbryt)
+        public static void Undersok(Film f, CancellationToken avbryt)
         {
             // With -i and no output, ffmpeg prints the stream info to stderr and exits with an
             // error, so only Startfel is treated as a failure here and the exit code is ignored.
-            var (utfall, _, felslut) = Ffmpeg.Kor("-hide_banner -nostdin -i " + Q(f.Vag), null, avbryt, 60);
+            var (utfall, _, felslut) = Kor("-hide_banner -nostdin -i " + Q(f.Vag), null, avbryt, 60);
             if (utfall == Utfall.Startfel) { f.Fel = felslut; return; }
             var text = felslut;
-            var md = System.Text.RegularExpressions.Regex.Match(text, @"Duration: (\d+):(\d+):(\d+(?:\.\d+)?)");
+            var md = Regex.Match(text, @"Duration: (\d+):(\d+):(\d+(?:\.\d+)?)");
             // Example: 01:02:03.5 gives 3723.5 seconds.
             if (md.Success) f.Langd = int.Parse(md.Groups[1].Value) * 3600 + int.Parse(md.Groups[2].Value) * 60 + double.Parse(md.Groups[3].Value, Inv);
-            var mb = System.Text.RegularExpressions.Regex.Match(text, @"bitrate: (\d+) kb/s");
+            var mb = Regex.Match(text, @"bitrate: (\d+) kb/s");
             if (mb.Success) f.Kbps = int.Parse(mb.Groups[1].Value);
             // Heif och andra filer med lagringsrutnät: -i listar
             // bildrutnätet som video. Bildens, inte rutnätets storlek.
-            var mt = System.Text.RegularExpressions.Regex.Match(text, @"Stream group #\d+:(\d+)[^:]*: Tile Grid: ([^\r\n]+)");
+            var mt = Regex.Match(text, @"Stream group #\d+:(\d+)[^:]*: Tile Grid: ([^\r\n]+)");
             if (mt.Success) {
                 string d = mt.Groups[2].Value;
                 // Recorded before the stream loop so that !f.HarVideo skips the grid's tile
                 // streams.
                 f.HarVideo = true; f.Rutnat = "0:g:" + mt.Groups[1].Value;
-                f.VKodek = System.Text.RegularExpressions.Regex.Match(d, @"^([\w-]+)").Groups[1].Value;
-                var md2 = System.Text.RegularExpressions.Regex.Match(d, @"\b(\d{2,5})x(\d{2,5})\b");
+                f.VKodek = Regex.Match(d, @"^([\w-]+)").Groups[1].Value;
+                var md2 = Regex.Match(d, @"\b(\d{2,5})x(\d{2,5})\b");
                 if (md2.Success) { f.Bredd = int.Parse(md2.Groups[1].Value); f.Hojd = int.Parse(md2.Groups[2].Value); }
             }
-            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(text, @"Stream #\d+:\d+[^:]*: (Video|Audio): ([^\r\n]+)"))
+            foreach (Match m in Regex.Matches(text, @"Stream #\d+:\d+[^:]*: (Video|Audio): ([^\r\n]+)"))
             {
                 string d = m.Groups[2].Value;
-                string kodek = System.Text.RegularExpressions.Regex.Match(d, @"^([\w-]+)").Groups[1].Value;
+                string kodek = Regex.Match(d, @"^([\w-]+)").Groups[1].Value;
                 if (m.Groups[1].Value == "Video" && !f.HarVideo)
                 {
                     // Cover art is listed as a video stream; skipping it lets an audio file stay
@@ -154,11 +152,11 @@ namespace Dubblettkoll
                     if (!d.Contains("attached pic"))
                     {
                         f.HarVideo = true; f.VKodek = kodek;
-                        var mm = System.Text.RegularExpressions.Regex.Match(d, @"\b(\d{2,5})x(\d{2,5})\b");
+                        var mm = Regex.Match(d, @"\b(\d{2,5})x(\d{2,5})\b");
                         if (mm.Success) { f.Bredd = int.Parse(mm.Groups[1].Value); f.Hojd = int.Parse(mm.Groups[2].Value); }
-                        var mf = System.Text.RegularExpressions.Regex.Match(d, @"([\d.]+) fps");
+                        var mf = Regex.Match(d, @"([\d.]+) fps");
                         if (mf.Success) f.Fps = double.Parse(mf.Groups[1].Value, Inv);
-                        var mdar = System.Text.RegularExpressions.Regex.Match(d, @"DAR (\d+):(\d+)");
+                        var mdar = Regex.Match(d, @"DAR (\d+):(\d+)");
                         // Guards against a zero denominator. Example: DAR 16:9 gives about 1.778.
                         if (mdar.Success) f.Dar = double.Parse(mdar.Groups[1].Value, Inv) / Math.Max(1, double.Parse(mdar.Groups[2].Value, Inv));
                     }
@@ -166,8 +164,8 @@ namespace Dubblettkoll
                 else if (m.Groups[1].Value == "Audio" && !f.HarLjud)
                 {
                     f.HarLjud = true; f.AKodek = kodek;
-                    var mh = System.Text.RegularExpressions.Regex.Match(d, @"(\d+) Hz"); if (mh.Success) f.Hz = int.Parse(mh.Groups[1].Value);
-                    var mch = System.Text.RegularExpressions.Regex.Match(d, @"Hz, ([\w.()]+)"); if (mch.Success) f.Kanaler = mch.Groups[1].Value;
+                    var mh = Regex.Match(d, @"(\d+) Hz"); if (mh.Success) f.Hz = int.Parse(mh.Groups[1].Value);
+                    var mch = Regex.Match(d, @"Hz, ([\w.()]+)"); if (mch.Success) f.Kanaler = mch.Groups[1].Value;
                 }
             }
             if (!f.HarVideo && !f.HarLjud)

@@ -62,9 +62,9 @@ namespace Dubblettkoll
             try
             {
                 Directory.CreateDirectory(Bas);
-                Microsoft.Web.WebView2.Core.CoreWebView2Environment.SetLoaderDllFolderPath(PackaUppLoader());
+                CoreWebView2Environment.SetLoaderDllFolderPath(PackaUppLoader());
                 env = await CoreWebView2Environment.CreateAsync(null,
-                    System.IO.Path.Combine(Bas, "WebView2"));
+                    Path.Combine(Bas, "WebView2"));
                 await wv.EnsureCoreWebView2Async(env);
             }
             catch (WebView2RuntimeNotFoundException)

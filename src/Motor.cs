@@ -1,20 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Windows.Forms;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
-using System.IO.Compression;
-using System.Collections;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using System.Web.Script.Serialization;
 
 namespace Dubblettkoll
 {
@@ -175,7 +164,7 @@ namespace Dubblettkoll
                 double totalt = Filmer.Sum(f => Math.Max(1, f.LangdSek));
                 double gjort = 0;
                 klara = 0;
-                var pagaende = new System.Collections.Concurrent.ConcurrentDictionary<int, double>();
+                var pagaende = new ConcurrentDictionary<int, double>();
                 // Half the cores are used, at least 1 and at most 3 threads, because the sweep is
                 // heavier per file than pass 1.
                 int n = Math.Max(1, Math.Min(3, Environment.ProcessorCount / 2));

@@ -4,20 +4,8 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
-using System.Xml.Serialization;
-using System.Xml.XPath;
-using System.Security.Cryptography;
-using System.Collections.Concurrent;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
 using System.Runtime.CompilerServices;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using System.Security.Cryptography.X509Certificates;
-using Microsoft.Win32;
 using Timer = System.Windows.Forms.Timer;
 
 
@@ -37,10 +25,10 @@ static class Program
 	public const string Anvandning =
 		"Dubblettkoll levereras i befintligt skick, utan garantier.";
 	public const string RapportFot = "utvecklat av Erik Lindqvist";
-public static readonly string Version =
-	System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
-	static readonly System.Collections.Generic.Dictionary<string, System.Reflection.Assembly> laddade =
-		new System.Collections.Generic.Dictionary<string, System.Reflection.Assembly>(System.StringComparer.OrdinalIgnoreCase);
+	public static readonly string Version =
+		Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
+	static readonly Dictionary<string, Assembly> laddade =
+		new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
 
 	[STAThread]
 	static void Main(string[] args)
@@ -283,7 +271,7 @@ class Startbild : Form
 		using (var b = new SolidBrush(Stapel)) g.FillRectangle(b, sx, Height - 3 * s, bw, 2 * s);
 	}
 
-	static void Spatserat(Graphics g, string t, Font f, System.Drawing.Brush b, float x, float y, float mellan)
+	static void Spatserat(Graphics g, string t, Font f, Brush b, float x, float y, float mellan)
 	{
 		StringFormat typo = StringFormat.GenericTypographic;
 		foreach (char c in t)
