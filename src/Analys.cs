@@ -49,14 +49,14 @@ namespace Dubblettkoll
                 }
             }
             // A row or column whose mean stays below 22 in every frame counts as border.
-            const double tro = 22;
+            const double troskel = 22;
             // Each edge may move at most 40% into the frame, so a dark picture never collapses to
             // nothing.
             int t = 0, b = G - 1, v = 0, h = G - 1;
-            while (t < G * 0.4 && rmax[t] < tro) t++;
-            while (b > G * 0.6 && rmax[b] < tro) b--;
-            while (v < G * 0.4 && kmax[v] < tro) v++;
-            while (h > G * 0.6 && kmax[h] < tro) h--;
+            while (t < G * 0.4 && rmax[t] < troskel) t++;
+            while (b > G * 0.6 && rmax[b] < troskel) b--;
+            while (v < G * 0.4 && kmax[v] < troskel) v++;
+            while (h > G * 0.6 && kmax[h] < troskel) h--;
             // Borders thinner than 3 pixels are treated as noise and dropped.
             if (t < 3) t = 0;
             if (G - 1 - b < 3) b = G - 1;
@@ -109,7 +109,7 @@ namespace Dubblettkoll
             int auto = -1, forsta = 0;
             // The callback stops decoding once 8 non-uniform frames are collected; until the first
             // one is seen, every frame is kept in rutor.
-            var ram = Ffmpeg.Kor(Avkoda(f.Vag, "").Replace(" -map ", " -t 240 -map "), Ffmpeg.Rutor(R, r =>
+            var rc = Ffmpeg.Kor(Avkoda(f.Vag, "").Replace(" -map ", " -t 240 -map "), Ffmpeg.Rutor(R, r =>
             {
                 // The buffer passed to the callback may be reused, so each frame is cloned before
                 // it is stored.
@@ -121,21 +121,21 @@ namespace Dubblettkoll
                 return auto < 0 || ejEnf.Count < 8;
             }), avbryt, 60);
             // On cancellation the phase is left unset so the file can be processed again.
-            if (ram.Item1 == Utfall.Avbruten) return;
-            if (forsta == 0) { f.Fel = "Inga bildrutor gick att avkoda" + Sista(ram.Item3); f.Fas = 1; return; }
+            if (rc.Item1 == Utfall.Avbruten) return;
+            if (forsta == 0) { f.Fel = "Inga bildrutor gick att avkoda" + Sista(rc.Item3); f.Fas = 1; return; }
 
             Kanter(f, ejEnf);
             // auto is a frame index at one frame per second, so it equals the time in seconds.
             f.AutoRef = auto >= 0 ? auto : 0;
             f.RefEnfargad = auto < 0;
-            var Refram = auto >= 0 ? ejEnf[0] : rutor[0];
+            var refRam = auto >= 0 ? ejEnf[0] : rutor[0];
 
             var forvald = RefTidFor(f, inst);
             // When the chosen time equals the automatic one, the frame already decoded is reused
             // instead of seeking again.
             if (!f.RefManuell && Math.Abs(forvald - f.AutoRef) < 0.01)
             {
-                f.RefTid = f.AutoRef; f.Ref32 = Ref32Av(f, Refram);
+                f.RefTid = f.AutoRef; f.Ref32 = Ref32Av(f, refRam);
             }
             else { SattRef(f, f.RefManuell ? f.RefTid : forvald, avbryt); }
 
@@ -210,9 +210,9 @@ namespace Dubblettkoll
                     s[r * 16 + k] = (r32[(2 * r) * 32 + 2 * k] + r32[(2 * r) * 32 + 2 * k + 1] +
                                      r32[(2 * r + 1) * 32 + 2 * k] + r32[(2 * r + 1) * 32 + 2 * k + 1]) / 4f;
             Signal.Normalisera(s);
-            var hi = new sbyte[256];
-            for (int v = 0; v < 256; v++) hi[v] = (sbyte)Math.Max(-127, Math.Min(127, Math.Round(s[v] * 32f)));
-            return hi;
+            var ut = new sbyte[256];
+            for (int v = 0; v < 256; v++) ut[v] = (sbyte)Math.Max(-127, Math.Min(127, Math.Round(s[v] * 32f)));
+            return ut;
         }
 
         /// <summary>
@@ -258,11 +258,11 @@ namespace Dubblettkoll
             if (f.Fel != null) { f.Fel = f.Fel.Replace("som film", "som bild"); f.Fas = 1; return; }
             byte[] ram = null;
             var h = "scale=" + G + ":" + G + ":flags=area,format=gray";
-            var ram2 = Ffmpeg.Kor("-hide_banner -nostdin -v error -i " + Ffmpeg.Q(f.Vag) +
+            var rc = Ffmpeg.Kor("-hide_banner -nostdin -v error -i " + Ffmpeg.Q(f.Vag) +
                                  (f.Rutnat != null ? " -filter_complex \"[" + f.Rutnat + "]" + h + "[u]\" -map \"[u]\"" : " -an -sn -dn -vf " + h) +
                                  " -frames:v 1 -f rawvideo pipe:1",
                                  Ffmpeg.Rutor(R, r => { ram = (byte[])r.Clone(); return false; }), avbryt, 60);
-            if (ram2.Item1 == Utfall.Avbruten) return;
+            if (rc.Item1 == Utfall.Avbruten) return;
             if (ram == null) { f.Fel = "Bilden gick inte att avkoda (skadad fil eller ett bildformat som inte stöds)"; f.Fas = 1; return; }
             Kanter(f, new List<byte[]> { ram });
             f.AutoRef = 0; f.RefTid = 0;
@@ -369,7 +369,7 @@ namespace Dubblettkoll
                 var la = new LjudAvtryck();
                 long bytes = 0;
                 int bitar = 0;
-                var ram = Ffmpeg.Kor("-hide_banner -nostdin -v error -i " + Ffmpeg.Q(f.Vag) + " -map 0:a:0 -vn -sn -dn -ac 1 -ar " + Signal.Hz + " -f s16le pipe:1", (b, n) =>
+                var rc = Ffmpeg.Kor("-hide_banner -nostdin -v error -i " + Ffmpeg.Q(f.Vag) + " -map 0:a:0 -vn -sn -dn -ac 1 -ar " + Signal.Hz + " -f s16le pipe:1", (b, n) =>
                 {
                     la.Mata(b, n);
                     bytes += n;
@@ -378,13 +378,13 @@ namespace Dubblettkoll
                     if (f.Langd > 0 && (++bitar & 3) == 0) steg?.Invoke("ljud", Math.Min(1.0, bytes / 2.0 / Signal.Hz / f.Langd));
                     return true;
                 }, avbryt, 120);
-                if (ram.Item1 == Utfall.Avbruten) return;
+                if (rc.Item1 == Utfall.Avbruten) return;
                 f.Fp = la.Avtryck; f.FpDb = la.Niva;
-                int tysta = 0;
-                foreach (var v in f.FpDb) if (v > -55) tysta++;
+                int hoga = 0;
+                foreach (var v in f.FpDb) if (v > -55) hoga++;
                 // The sound counts as silent when under about three seconds' worth of level
                 // entries, at Hz/128 entries per second, are above -55 dB.
-                f.LjudTyst = tysta < Signal.Hz * 3 / 128d;
+                f.LjudTyst = hoga < Signal.Hz * 3 / 128d;
                 if (f.Langd <= 0 && f.Fp.Length > 0 && f.N == 0) f.Langd = f.Fp.Length * Ffp;
             }
             // With no known length, the sampled frame count stands in for seconds.
@@ -401,28 +401,28 @@ namespace Dubblettkoll
         {
             var mask = new bool[256];
             if (f.N < 4) return mask;
-            var sjuk = new double[256];
+            var andrade = new double[256];
             var sum = new double[256];
-            int max = 0;
+            int par = 0;
             for (int i = 1; i < f.N; i++)
             {
                 if (f.Enf[i] || f.Enf[i - 1]) continue;
-                max++;
+                par++;
                 for (int k = 0; k < 256; k++)
                 {
                     int d = Math.Abs(f.Dif[i * 256 + k]);
                     sum[k] += d;
-                    if (d >= 6) sjuk[k]++;
+                    if (d >= 6) andrade[k]++;
                 }
             }
-            if (max < 3) return mask;
+            if (par < 3) return mask;
             var ssk = (double[])sum.Clone();
             Array.Sort(ssk);
             // ssk[128] is the median of the 256 sums, with a floor of 1e-9 so a still film still
             // has a positive threshold.
-            var gol = Math.Max(1e-9, ssk[128]);
+            var golv = Math.Max(1e-9, ssk[128]);
             var kand = new List<(int, double)>();
-            for (int k = 0; k < 256; k++) if (sjuk[k] / max >= 0.8 && sum[k] >= 3 * gol) kand.Add((k, sum[k]));
+            for (int k = 0; k < 256; k++) if (andrade[k] / par >= 0.8 && sum[k] >= 3 * golv) kand.Add((k, sum[k]));
             kand.Sort((x, y) => y.Item2.CompareTo(x.Item2));
             for (int i = 0; i < Math.Min(26, kand.Count); i++) mask[kand[i].Item1] = true;
             return mask;
@@ -467,9 +467,9 @@ namespace Dubblettkoll
             int n = 0;
             for (int i = 0; i < f.N; i++) if (!f.Enf[i]) { for (int k = 0; k < 256; k++) medel[k] += f.Seq[i * 256 + k]; n++; }
             if (n > 0) { Signal.Normalisera(medel); sig.Add(medel); }
-            foreach (var f_pos in new[] { 0.1, 0.3, 0.5, 0.7, 0.9 })
+            foreach (var andel in new[] { 0.1, 0.3, 0.5, 0.7, 0.9 })
             {
-                int m = (int)(f_pos * (f.N - 1));
+                int m = (int)(andel * (f.N - 1));
                 for (int k = 0; k < f.N; k++)
                 {
                     // Searches outward from m as m, m-1, m+1, m-2, ... and takes the first

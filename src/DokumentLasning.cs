@@ -222,7 +222,7 @@ namespace Dubblettkoll
         {
             using (var xr = XmlReader.Create(s, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }))
             {
-                int strangar = 0;
+                int djup = 0;
                 while (xr.Read() && sb.Length < MaxTecken)
                 {
                     switch (xr.NodeType)
@@ -231,20 +231,20 @@ namespace Dubblettkoll
                             // This counts how deeply we are inside the text element, so text is
                             // taken only between its start and end tags. An empty element opens
                             // nothing.
-                            if (textElement != null && xr.LocalName == textElement && !xr.IsEmptyElement) strangar++;
+                            if (textElement != null && xr.LocalName == textElement && !xr.IsEmptyElement) djup++;
                             if (Array.IndexOf(mellanslag, xr.LocalName) >= 0) sb.Append(' ');
                             break;
                         case XmlNodeType.EndElement:
                             // The count never goes below zero, even if end tags outnumber start
                             // tags.
-                            if (textElement != null && xr.LocalName == textElement) strangar = Math.Max(0, strangar - 1);
+                            if (textElement != null && xr.LocalName == textElement) djup = Math.Max(0, djup - 1);
                             if (Array.IndexOf(stycke, xr.LocalName) >= 0) sb.Append('\n');
                             break;
                         case XmlNodeType.Text:
                         case XmlNodeType.SignificantWhitespace:
                             // With no text element given (OpenDocument), all text in the file is
                             // taken.
-                            if (textElement == null || strangar > 0) sb.Append(xr.Value);
+                            if (textElement == null || djup > 0) sb.Append(xr.Value);
                             break;
                     }
                 }

@@ -78,12 +78,12 @@ namespace Dubblettkoll
 
             var c = wv.CoreWebView2;
             // Webbläsaren i WebView2 ska bete sig som en app, inte som Edge.
-            bool DEBUG = Environment.GetEnvironmentVariable("DUBBLETTKOLL_DEBUG") == "1";
+            bool debug = Environment.GetEnvironmentVariable("DUBBLETTKOLL_DEBUG") == "1";
             // Developer tools, context menus and browser shortcuts are only available when
             // DUBBLETTKOLL_DEBUG is exactly "1".
-            c.Settings.AreDevToolsEnabled = DEBUG;
-            c.Settings.AreDefaultContextMenusEnabled = DEBUG;
-            c.Settings.AreBrowserAcceleratorKeysEnabled = DEBUG;
+            c.Settings.AreDevToolsEnabled = debug;
+            c.Settings.AreDefaultContextMenusEnabled = debug;
+            c.Settings.AreBrowserAcceleratorKeysEnabled = debug;
             c.Settings.IsStatusBarEnabled = false;
             c.Settings.IsReputationCheckingRequired = false;
             c.Settings.IsPasswordAutosaveEnabled = false;
@@ -320,8 +320,8 @@ namespace Dubblettkoll
                         StartaMotor(m2,
                             m.TryGetValue("lage", out var x1) ? x1 as string : "auto",
                             m.TryGetValue("varde", out var x2) ? Dbl(x2) : 0,
-                            Cw(m, "filmer"), Cw(m, "ljudfiler"), Cw(m, "bilder"), Cw(m, "dokument"),
-                            Cw(m, "bild"), Cw(m, "ljud"), Cw(m, "text"));
+                            Flagga(m, "filmer"), Flagga(m, "ljudfiler"), Flagga(m, "bilder"), Flagga(m, "dokument"),
+                            Flagga(m, "bild"), Flagga(m, "ljud"), Flagga(m, "text"));
                         break;
                     }
                     case "stoppa": motor?.Stoppa(); break;
@@ -398,7 +398,7 @@ namespace Dubblettkoll
         /// Missing or non-boolean flags count as true; only an explicit false switches an option
         /// off.
         /// </summary>
-        static bool Cw(Dictionary<string, object> m, string k) { return !(m.TryGetValue(k, out var v) && v is bool b) || b; }
+        static bool Flagga(Dictionary<string, object> m, string k) { return !(m.TryGetValue(k, out var v) && v is bool b) || b; }
 
         // ---------- dialogerna ----------
 
@@ -438,22 +438,22 @@ namespace Dubblettkoll
             {
                 if (s == null) return null;
                 string katalog = Path.Combine(Bas, "ffmpeg", Version);
-                string målfil = Path.Combine(katalog, "ffmpeg.exe");
+                string malfil = Path.Combine(katalog, "ffmpeg.exe");
                 // An existing unpacked ffmpeg is returned without reopening; the resource stream
                 // is only used to confirm one is embedded.
-                if (File.Exists(målfil)) return målfil;
+                if (File.Exists(malfil)) return malfil;
                 Directory.CreateDirectory(katalog);
                 // The process id in the temp name keeps two instances unpacking at once from
                 // writing the same temp file.
-                string tmp = målfil + "." + Process.GetCurrentProcess().Id + ".tmp";
+                string tmp = malfil + "." + Process.GetCurrentProcess().Id + ".tmp";
                 using (var gz = new GZipStream(s, CompressionMode.Decompress))
                 using (var ut = File.Create(tmp)) gz.CopyTo(ut);
                 // Unix kör inte en fil utan körbiten.
                 if (Environment.OSVersion.Platform == PlatformID.Unix) chmod(tmp, 0x1ED);
-                try { File.Move(tmp, målfil); } catch (IOException) when (File.Exists(målfil)) { File.Delete(tmp); }
+                try { File.Move(tmp, malfil); } catch (IOException) when (File.Exists(malfil)) { File.Delete(tmp); }
                 using (Stream l = Inbaddad("ffmpeg/LICENS.txt"))
                     if (l != null) using (var ut = File.Create(Path.Combine(katalog, "LICENS.txt"))) l.CopyTo(ut);
-                return målfil;
+                return malfil;
             }
         }
 

@@ -41,18 +41,18 @@ public static class Matchning
         else
         {
             var la = new float[a.N];
-            var rb = new float[b.N];
+            var lb = new float[b.N];
             // The small constant keeps Log finite for frames with zero motion.
             for (int t = 0; t < a.N; t++) la[t] = (float)Math.Log(0.0001 + a.RorTot[t]);
-            for (int t = 0; t < b.N; t++) rb[t] = (float)Math.Log(0.0001 + b.RorTot[t]);
+            for (int t = 0; t < b.N; t++) lb[t] = (float)Math.Log(0.0001 + b.RorTot[t]);
 
-            var korstopp = Signal.KorsKorrelation(la, rb, minOv, 8);
+            var korstopp = Signal.KorsKorrelation(la, lb, minOv, 8);
             p.InspR = korstopp.Count > 0 ? korstopp[0].Item2 : 0;
 
             // ±1 kring topparna, utom när korrelationen är för svag
             if (korstopp.Count > 0 && !(minOv >= 20 && korstopp[0].Item2 < 0.3))
             {
-                foreach (var (o0, k, _) in korstopp)
+                foreach (var (o0, _, _) in korstopp)
                     for (int ef = -1; ef <= 1; ef++)
                         if (!offsets.Contains(o0 + ef)) offsets.Add(o0 + ef);
                 // Offset 0 is always tried, because aligned copies are the most common case.

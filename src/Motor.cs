@@ -396,12 +396,12 @@ namespace Dubblettkoll
                         // This is the Jaccard ratio of shared text pieces. With 30 and 50 pieces
                         // and 20 shared, it is 20 / (30 + 50 - 20) = 0.33. The containment ratio
                         // on the next line is 20 / 30 = 0.67.
-                        double jakt = (double)n / (f.Skivor.Length + g.Skivor.Length - n);
+                        double jaccard = (double)n / (f.Skivor.Length + g.Skivor.Length - n);
                         double innehallt = (double)n / minst;
                         // Ett dokument som till stor del ingår i ett annat får räcka, även om mängderna i övrigt skiljer sig.
-                        if (jakt < 0.2 && !(innehallt >= 0.5 && minst >= 8)) continue;
+                        if (jaccard < 0.2 && !(innehallt >= 0.5 && minst >= 8)) continue;
                         var p = Hamta(f, g, true);
-                        p.TextSim = jakt;
+                        p.TextSim = jaccard;
                         p.TextInn = innehallt;
                         // This holds the id of the document with fewer pieces. It is -1 when both
                         // have the same count.

@@ -251,7 +251,7 @@ class Startbild : Form
 		float tx = x + ikonPx + 20 * s;
 		using (var fm = new Font("Segoe UI Semibold", 13 * s, GraphicsUnit.Pixel))
 		using (var b = new SolidBrush(Dov))
-			if (Program.Marke.Length > 0) Spatserat(g, Program.Marke, fm, b, tx + 2 * s, y + 12 * s, 4.5f * s);
+			if (Program.Marke.Length > 0) MedTeckenavstand(g, Program.Marke, fm, b, tx + 2 * s, y + 12 * s, 4.5f * s);
 		using (var f1 = new Font("Segoe UI Semibold", 40 * s, GraphicsUnit.Pixel))
 		using (var b1 = new SolidBrush(Ljus))
 			g.DrawString(Program.Namn, f1, b1, tx, y + 22 * s, typo);
@@ -271,7 +271,7 @@ class Startbild : Form
 		using (var b = new SolidBrush(Stapel)) g.FillRectangle(b, sx, Height - 3 * s, bw, 2 * s);
 	}
 
-	static void Spatserat(Graphics g, string t, Font f, Brush b, float x, float y, float mellan)
+	static void MedTeckenavstand(Graphics g, string t, Font f, Brush b, float x, float y, float mellan)
 	{
 		StringFormat typo = StringFormat.GenericTypographic;
 		foreach (char c in t)
