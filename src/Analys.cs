@@ -71,7 +71,7 @@ namespace Dubblettkoll
         /// </summary>
         public static float[] Ref32Av(Film f, byte[] ram)
         {
-            var s = Signal.Skala(ram, Analys.G, f.CX, f.CY, f.CW, f.CH, 32);
+            var s = Signal.Skala(ram, G, f.CX, f.CY, f.CW, f.CH, 32);
             Signal.Normalisera(s);
             return s;
         }
@@ -216,10 +216,10 @@ namespace Dubblettkoll
         }
 
         /// <summary>
-        /// Length in seconds of one audio fingerprint entry, used only to estimate the length when
+        /// Length in seconds of one audio fingerprint entry; here it estimates the length when
         /// there is no video.
         /// </summary>
-        const double Ffp = 0.023222060957910014;
+        public const double AvtryckSek = 0.023222060957910014;
         /// <summary>
         /// Decodes at most 150 frames from one second before t for 2.2 seconds; times are assumed
         /// from the frame rate, with 25 fps when it is unknown.
@@ -381,11 +381,11 @@ namespace Dubblettkoll
                 if (rc.Item1 == Utfall.Avbruten) return;
                 f.Fp = la.Avtryck; f.FpDb = la.Niva;
                 int hoga = 0;
-                foreach (var v in f.FpDb) if (v > -55) hoga++;
+                foreach (var v in f.FpDb) if (v > Motor.TystDb) hoga++;
                 // The sound counts as silent when under about three seconds' worth of level
                 // entries, at Hz/128 entries per second, are above -55 dB.
                 f.LjudTyst = hoga < Signal.Hz * 3 / 128d;
-                if (f.Langd <= 0 && f.Fp.Length > 0 && f.N == 0) f.Langd = f.Fp.Length * Ffp;
+                if (f.Langd <= 0 && f.Fp.Length > 0 && f.N == 0) f.Langd = f.Fp.Length * AvtryckSek;
             }
             // With no known length, the sampled frame count stands in for seconds.
             if (f.Langd <= 0 && f.N > 0) f.Langd = f.N;
@@ -444,7 +444,7 @@ namespace Dubblettkoll
                     int j = i - T;
                     if (f.Enf[i] || f.Enf[i - 1] || f.Enf[j] || f.Enf[j - 1]) continue;
                     // Near-still pairs are skipped because their correlation is mostly noise.
-                    if (f.RorTot[i] < 0.0002 || f.RorTot[j] < 0.0002) continue;
+                    if (f.RorTot[i] < Matchning.Golv || f.RorTot[j] < Matchning.Golv) continue;
                     ncc += Signal.Ncc(f.Dif, i * 256, f.Dif, j * 256, 256, f.Mask, f.Mask);
                     c++;
                 }

@@ -121,9 +121,8 @@ namespace Dubblettkoll
         {
             // With -i and no output, ffmpeg prints the stream info to stderr and exits with an
             // error, so only Startfel is treated as a failure here and the exit code is ignored.
-            var (utfall, _, felslut) = Kor("-hide_banner -nostdin -i " + Q(f.Vag), null, avbryt, 60);
-            if (utfall == Utfall.Startfel) { f.Fel = felslut; return; }
-            var text = felslut;
+            var (utfall, _, text) = Kor("-hide_banner -nostdin -i " + Q(f.Vag), null, avbryt, 60);
+            if (utfall == Utfall.Startfel) { f.Fel = text; return; }
             var md = Regex.Match(text, @"Duration: (\d+):(\d+):(\d+(?:\.\d+)?)");
             // Example: 01:02:03.5 gives 3723.5 seconds.
             if (md.Success) f.Langd = int.Parse(md.Groups[1].Value) * 3600 + int.Parse(md.Groups[2].Value) * 60 + double.Parse(md.Groups[3].Value, Inv);
@@ -213,6 +212,6 @@ namespace Dubblettkoll
         /// <summary>
         /// Falls back to N when no duration was parsed.
         /// </summary>
-        public double LangdSek { get { return Langd > 0 ? Langd : (double)N; } }
+        public double LangdSek { get { return Langd > 0 ? Langd : N; } }
     }
 }

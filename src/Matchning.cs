@@ -228,7 +228,7 @@ public class LjudIndex
     const int Hink = 8;
 
     /// <summary>Ljudruta över brusgolvet (−55 dB)</summary>
-    static bool Ljud(Film f, int i) => f.FpDb[i] > -55;
+    static bool Ljud(Film f, int i) => f.FpDb[i] > Motor.TystDb;
 
     public void Lagg(Film f)
     {
@@ -275,7 +275,7 @@ public class LjudIndex
             par.Value.Sort((x, y) => y.Traff.CompareTo(x.Traff));
             int bast = 0, bastOvl = 0; double bastBer = 1;
             for (int r = 0; r < Math.Min(3, par.Value.Count); r++)
-                for (int o = par.Value[r].Stam * 8 - 4; o < par.Value[r].Stam * 8 + 8 + 4; o++)
+                for (int o = par.Value[r].Stam * Hink - 4; o < par.Value[r].Stam * Hink + Hink + 4; o++)
                 {
                     var (ber, ovl) = Ber(f, g, o);
                     // The best offset needs at least 130 jointly audible frames; among those, the

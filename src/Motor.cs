@@ -197,10 +197,9 @@ namespace Dubblettkoll
                     Arbete?.Invoke(f, "sha", 0);
                     try { f.Sha = Analys.Sha256(f.Vag, cts.Token); }
                     catch (Exception e) { Logg?.Invoke("SHA-256 gick inte för " + f.Rel + ": " + e.Message); }
-                    double g;
                     // The file's in-flight share is removed before its full length is added to
                     // gjort, so its seconds are never counted twice.
-                    pagaende.TryRemove(f.Id, out g);
+                    pagaende.TryRemove(f.Id, out _);
                     lock (pagaende) gjort += l;
                     Arbete?.Invoke(f, "jamfor", 0);
                     MatchaDjup(f);
@@ -371,15 +370,14 @@ namespace Dubblettkoll
                     var p = Hamta(f, g, true);
                     if (p.Bild < -0.5) p.Bild = Matchning.Bild(f, g);
                     // Ett avstånd på 0,5 eller mer ger ingen likhet alls.
-                    double sim = Math.Max(0, Math.Min(1, (0.5 - s) / 0.5));
-                    p.LjudSim = sim;
-                    // Each unit of the lag is 0.023222060957910014 s, so a lag of 100 units is
+                    p.LjudSim = Math.Max(0, Math.Min(1, (0.5 - s) / 0.5));
+                    // Each unit of the lag is Analys.AvtryckSek (0.0232 s), so a lag of 100 units is
                     // about 2.32 s. The same factor turns the overlap count into seconds.
-                    double sek = l * 0.023222060957910014;
+                    double sek = l * Analys.AvtryckSek;
                     // The offset is stored from A's point of view. When f is B the sign flips, so
                     // the same pair reads the same way whichever file finished second.
                     p.LjudOff = f.Id == p.A ? sek : -sek;
-                    p.LjudOverlapp = ov * 0.023222060957910014;
+                    p.LjudOverlapp = ov * Analys.AvtryckSek;
                     // The level difference follows the same sign rule as the offset: positive
                     // means as seen from A.
                     p.LjudDb = f.Id == p.A ? db : -db;
