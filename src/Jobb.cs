@@ -9,14 +9,14 @@ namespace Dubblettkoll
     internal static class Jobb
     {
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-        static extern IntPtr CreateJobObject(IntPtr a, string namn);
+        static extern IntPtr CreateJobObject(IntPtr attribut, string namn);
 
         [StructLayout(LayoutKind.Sequential)]
-        struct Grund { public long a, b; public uint flaggor; public UIntPtr c, d; public uint e; public UIntPtr f; public uint g, h; }
+        struct Grund { public long PerProcessUserTimeLimit, PerJobUserTimeLimit; public uint flaggor; public UIntPtr MinimumWorkingSetSize, MaximumWorkingSetSize; public uint ActiveProcessLimit; public UIntPtr Affinity; public uint PriorityClass, SchedulingClass; }
         [StructLayout(LayoutKind.Sequential)]
-        struct Io { public ulong a, b, c, d, e, f; }
+        struct Io { public ulong ReadOperationCount, WriteOperationCount, OtherOperationCount, ReadTransferCount, WriteTransferCount, OtherTransferCount; }
         [StructLayout(LayoutKind.Sequential)]
-        struct Utokad { public Grund grund; public Io io; public UIntPtr p1, p2, p3, p4; }
+        struct Utokad { public Grund grund; public Io io; public UIntPtr ProcessMemoryLimit, JobMemoryLimit, PeakProcessMemoryUsed, PeakJobMemoryUsed; }
 
         [DllImport("kernel32.dll")]
         static extern bool SetInformationJobObject(IntPtr job, int klass, ref Utokad info, uint len);
@@ -30,7 +30,7 @@ namespace Dubblettkoll
         /// Information class 9 is the extended limit information, and 0x2000 is the kill-on-close
         /// flag.
         /// </summary>
-        const int GrundLopLimiter = 9, KillOn = 0x2000; // JOB_OBJECT_LIMIT
+        const int JobObjectExtendedLimitInformation = 9, JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE = 0x2000;
 
         static IntPtr job = IntPtr.Zero;
         static readonly object las = new object();
@@ -45,8 +45,8 @@ namespace Dubblettkoll
                 {
                     job = CreateJobObject(IntPtr.Zero, null);
                     var b = new Utokad();
-                    b.grund.flaggor = KillOn;
-                    SetInformationJobObject(job, GrundLopLimiter, ref b, (uint)Marshal.SizeOf(typeof(Utokad)));
+                    b.grund.flaggor = JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE;
+                    SetInformationJobObject(job, JobObjectExtendedLimitInformation, ref b, (uint)Marshal.SizeOf(typeof(Utokad)));
                 }
                 AssignProcessToJobObject(job, p.Handle);
             }
